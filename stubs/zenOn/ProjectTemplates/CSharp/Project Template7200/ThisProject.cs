@@ -1,0 +1,7 @@
+namespace ProjectAddin
+{
+    public partial class ThisProject
+    {
+        // Macros: public methods without parameters.
+    }
+}

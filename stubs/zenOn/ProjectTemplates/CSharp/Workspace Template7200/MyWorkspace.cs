@@ -1,0 +1,7 @@
+namespace WorkspaceAddin
+{
+    public partial class MyWorkspace
+    {
+        // Macros: public methods without parameters.
+    }
+}
