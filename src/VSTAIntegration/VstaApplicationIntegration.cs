@@ -1151,7 +1151,7 @@ namespace VstaIntegration
         }
 
         /// <summary>
-        /// Copies the chosen build output, bin\debug or bin\release, into the add-in's plain bin
+        /// Copies the chosen build output, bin\Debug or bin\Release, into the add-in's plain bin
         /// folder and returns the DLL path there. Add-ins are always loaded from this copy, so the
         /// IDE can rebuild into the output folder while the copy is in use.
         /// </summary>
@@ -1159,7 +1159,7 @@ namespace VstaIntegration
         {
             LogEntry("=========== UpdateMacroAddIn ===========", null);
             string strFolder = "";
-            string strOutput = m_bIsConfDebug ? "\\bin\\debug" : "\\bin\\release";
+            string strOutput = m_bIsConfDebug ? "\\bin\\Debug" : "\\bin\\Release";
             string strAddinName = "";
             if (!IsWorkspaceAddin(strAddin))
             {
