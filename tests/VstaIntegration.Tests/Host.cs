@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using VstaIntegration;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VstaIntegration.Tests
+{
+    /// <summary>
+    /// A host as the tests play it: the stand-in application over a new folder, editor or runtime,
+    /// with one project, and the integration set to C# add-ins, recording its messages.
+    /// </summary>
+    internal sealed class Host
+    {
+        public const string ProjectGuid = "6A1F0C2E-1111-4222-8333-944455556666";
+        public readonly string Folder;
+        public readonly zenOn.ManagedApplication Application;
+        public readonly zenOn.Project Project;
+        public readonly VstaApplicationIntegration Integration = new VstaApplicationIntegration();
+        public readonly List<string> Messages = new List<string>();
+
+        public Host(bool bEditor, string strFolder = null, string strProjectGuid = ProjectGuid)
+        {
+            Folder = strFolder ?? Path.Combine(Path.GetTempPath(), "vsta-" + Path.GetRandomFileName());
+            Application = new zenOn.ManagedApplication(bEditor, Folder, AppDomain.CurrentDomain.BaseDirectory, 7200);
+            Project = Application.AddProject(strProjectGuid, "Line1", Path.Combine(Folder, "Line1"), 7100);
+            Integration.OnVSTAMessage += (strMessage, nType) => Messages.Add(nType + ":" + strMessage);
+            Integration.SetLanguage(true, true);
+            Integration.SetLanguage(true, false);
+        }
+
+        public string WorkspaceFolder => Path.Combine(Folder, "VSTAWorkspace", "CSharp", "WorkspaceAddin");
+
+        public string ProjectFolder => Path.Combine(Folder, "Line1", "VSTA", "CSharp", "ProjectAddin");
+
+        public string WorkspaceDll => Path.Combine(WorkspaceFolder, "bin", "WorkspaceAddin.dll");
+
+        public string ProjectDll => Path.Combine(ProjectFolder, "bin", "ProjectAddin.dll");
+
+        public Host Load(bool bLoadWSPAddin = true)
+        {
+            Integration.Load(Application, bLoadWSPAddin);
+            return this;
+        }
+
+        /// <summary>
+        /// A private field of the integration, as only the host's own view of it shows.
+        /// </summary>
+        public T Field<T>(string strName)
+        {
+            return (T)typeof(VstaApplicationIntegration).GetField(strName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Integration);
+        }
+
+        /// <summary>
+        /// What the action writes to standard output, where the stand-in application's DebugPrint goes.
+        /// </summary>
+        public static string Output(Action action)
+        {
+            StringWriter writer = new StringWriter();
+            TextWriter original = Console.Out;
+            Console.SetOut(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return writer.ToString();
+        }
+
+        /// <summary>
+        /// Writes the user's part of the project add-in's start-up class (the project solution is
+        /// created first if it is missing) and builds it in the editor.
+        /// </summary>
+        public void BuildProjectAddin(string strMembers)
+        {
+            if (!Directory.Exists(ProjectFolder))
+            {
+                Assert.True(Integration.ShowIde(Project));
+            }
+            File.WriteAllText(Path.Combine(ProjectFolder, "ThisProject.cs"), "namespace ProjectAddin { public partial class ThisProject { " + strMembers + " } }");
+            Assert.True(Integration.Compile(Project));
+        }
+
+        /// <summary>
+        /// Writes the user's part of the workspace add-in's start-up class and extra files of it, and
+        /// builds it in the editor.
+        /// </summary>
+        public void BuildWorkspaceAddin(string strMembers, params string[] wizards)
+        {
+            File.WriteAllText(Path.Combine(WorkspaceFolder, "MyWorkspace.cs"), "namespace WorkspaceAddin { public partial class MyWorkspace { " + strMembers + " } }");
+            foreach (string strWizard in wizards)
+            {
+                File.WriteAllText(Path.Combine(WorkspaceFolder, strWizard + ".cs"), "namespace WorkspaceAddin { public class " + strWizard + " : System.Windows.Forms.Form { } }");
+                Integration.AddFile(strWizard + ".cs", "", "Form");
+            }
+            Assert.True(Integration.Compile(null));
+        }
+    }
+}
