@@ -29,7 +29,7 @@ namespace VSTADTEProvider.Interop
     /// </summary>
     internal class Ide : DTE, Window, Events, BuildEvents, DTEEvents, Debugger
     {
-        internal static readonly string ProgramFolder = Path.GetDirectoryName(typeof(Ide).Assembly.Location);
+        internal static readonly string ProgramFolder = Path.GetDirectoryName(new Uri(typeof(Ide).Assembly.CodeBase).LocalPath);
         internal static readonly XNamespace Ns = "http://schemas.microsoft.com/developer/msbuild/2003";
         private readonly IdeSolution m_Solution;
         private vsIDEMode m_Mode = vsIDEMode.vsIDEModeDesign;
