@@ -21,6 +21,7 @@ namespace VstaIntegration.Tests
         public readonly zenOn.Project Project;
         public readonly VstaApplicationIntegration Integration = new VstaApplicationIntegration();
         public readonly List<string> Messages = new List<string>();
+        private static string s_strBuiltFolder;
 
         public Host(bool bEditor, string strFolder = null, string strProjectGuid = ProjectGuid)
         {
@@ -30,6 +31,34 @@ namespace VstaIntegration.Tests
             Integration.OnVSTAMessage += (strMessage, nType) => Messages.Add(nType + ":" + strMessage);
             Integration.SetLanguage(true, true);
             Integration.SetLanguage(true, false);
+        }
+
+        /// <summary>
+        /// A folder, built once, whose workspace add-in has the macros Greet and Other and the wizards
+        /// WizardOne and WizardTwo, and whose project add-in has the macros Hello and Services; both
+        /// print through DebugPrint when they start up and shut down.
+        /// </summary>
+        public static string BuiltFolder
+        {
+            get
+            {
+                if (s_strBuiltFolder == null)
+                {
+                    Host editor = new Host(true).Load();
+                    editor.BuildWorkspaceAddin(
+                        "public void Greet() { Application.DebugPrint(\"Greetings\", zenOn.tpDebugPrintStyle.tpStyleError); } public void Other() { }" +
+                        " partial void Shutdown() { Application.DebugPrint(\"Shutdown workspace\", zenOn.tpDebugPrintStyle.tpStyleError); }",
+                        "WizardOne", "WizardTwo");
+                    editor.BuildProjectAddin(
+                        "public void Hello() { Application.DebugPrint(\"Hello from \" + Project.Name, zenOn.tpDebugPrintStyle.tpStyleError); }" +
+                        " public void Services() { Application.DebugPrint(((Microsoft.VisualStudio.Tools.Applications.Runtime.IHostItemProvider)ServiceProvider.GetService(typeof(Microsoft.VisualStudio.Tools.Applications.Runtime.IHostItemProvider))).GetHostObject(typeof(zenOn.Project), HostItemCookie) == Project" +
+                        " ? ((Microsoft.VisualStudio.Tools.Applications.Runtime.ITypeMapProvider)ServiceProvider.GetService(typeof(Microsoft.VisualStudio.Tools.Applications.Runtime.ITypeMapProvider))).GetCanonicalNameForType(typeof(zenOn.Project)) : \"other project\", zenOn.tpDebugPrintStyle.tpStyleError); }" +
+                        " partial void Startup() { Application.DebugPrint(\"Startup \" + Project.Name, zenOn.tpDebugPrintStyle.tpStyleError); }" +
+                        " partial void Shutdown() { Application.DebugPrint(\"Shutdown \" + Project.Name, zenOn.tpDebugPrintStyle.tpStyleError); }");
+                    s_strBuiltFolder = editor.Folder;
+                }
+                return s_strBuiltFolder;
+            }
         }
 
         public string WorkspaceFolder => Path.Combine(Folder, "VSTAWorkspace", "CSharp", "WorkspaceAddin");
