@@ -13,14 +13,6 @@ namespace VstaIntegration.Tests
             return Application.OpenForms.Cast<Form>().LastOrDefault(form => form.GetType().FullName == "WorkspaceAddin." + strName);
         }
 
-        private static string CopyAsExtension(Host host)
-        {
-            string strExtension = Path.Combine(host.Folder, "Extensions", Path.GetRandomFileName() + ".dll");
-            Directory.CreateDirectory(Path.GetDirectoryName(strExtension));
-            File.Copy(host.WorkspaceDll, strExtension);
-            return strExtension;
-        }
-
         [Fact]
         public void LoadProjectInitialisesAddinAndUnloadProjectShutsItDown()
         {
@@ -78,7 +70,7 @@ namespace VstaIntegration.Tests
         public void LoadedExtensionStartsItsWizardsByName()
         {
             Host host = new Host(false, Host.BuiltFolder).Load();
-            string strExtension = CopyAsExtension(host);
+            string strExtension = host.CopyAsExtension();
             Assert.False(host.Integration.StartWizard("WizardTwo", strExtension));
             Assert.True(host.Integration.LoadExtension(strExtension));
             Assert.True(host.Integration.StartWizard("WizardTwo", strExtension));
@@ -91,7 +83,7 @@ namespace VstaIntegration.Tests
         {
             Host host = new Host(false, Host.BuiltFolder).Load();
             Assert.True(host.Integration.LoadProject(Host.ProjectGuid));
-            Assert.True(host.Integration.LoadExtension(CopyAsExtension(host)));
+            Assert.True(host.Integration.LoadExtension(host.CopyAsExtension()));
             Assert.True(host.Integration.ShowIde(host.Project));
             EnvDTE.DTE dte = host.Field<EnvDTE.DTE>("m_dte");
             bool bQuit = false;

@@ -76,6 +76,17 @@ namespace VstaIntegration.Tests
         }
 
         /// <summary>
+        /// A copy of the built workspace add-in under a new name, to load as an extension.
+        /// </summary>
+        public string CopyAsExtension()
+        {
+            string strExtension = Path.Combine(Folder, "Extensions", Path.GetRandomFileName() + ".dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(strExtension));
+            File.Copy(WorkspaceDll, strExtension);
+            return strExtension;
+        }
+
+        /// <summary>
         /// A private field of the integration, as only the host's own view of it shows.
         /// </summary>
         public T Field<T>(string strName)

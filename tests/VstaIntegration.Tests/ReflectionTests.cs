@@ -22,9 +22,7 @@ namespace VstaIntegration.Tests
         {
             Host host = new Host(true, Host.BuiltFolder).Load();
             Assert.Equal(new[] { "WizardOne", "WizardTwo", "" }, (string[])host.Integration.GetWizards(host.WorkspaceDll));
-            string strExtension = Path.Combine(host.Folder, "Extensions", "Wizards.dll");
-            Directory.CreateDirectory(Path.GetDirectoryName(strExtension));
-            File.Copy(host.WorkspaceDll, strExtension, true);
+            string strExtension = host.CopyAsExtension();
             Assert.True(host.Integration.LoadExtension(strExtension));
             Assert.Equal(new[] { "WizardOne", "WizardTwo", "WizardOne," + strExtension, "WizardTwo," + strExtension, "" }, (string[])host.Integration.GetWizards(host.WorkspaceDll));
         }
