@@ -32,7 +32,6 @@ namespace VSTADTEProvider.Interop
         internal static readonly string ProgramFolder = Path.GetDirectoryName(new Uri(typeof(Ide).Assembly.CodeBase).LocalPath);
         internal static readonly XNamespace Ns = "http://schemas.microsoft.com/developer/msbuild/2003";
         private readonly IdeSolution m_Solution;
-        private vsIDEMode m_Mode = vsIDEMode.vsIDEModeDesign;
 
         public Ide()
         {
@@ -51,7 +50,10 @@ namespace VSTADTEProvider.Interop
 
         public Solution Solution => m_Solution;
 
-        public vsIDEMode Mode => m_Mode;
+        /// <summary>
+        /// The stand-in never debugs, so it is always in design mode and Stop has nothing to end.
+        /// </summary>
+        public vsIDEMode Mode => vsIDEMode.vsIDEModeDesign;
 
         public Debugger Debugger => this;
 
@@ -68,7 +70,6 @@ namespace VSTADTEProvider.Interop
 
         public void Stop(bool WaitForDesignMode)
         {
-            m_Mode = vsIDEMode.vsIDEModeDesign;
         }
 
         public void Quit()
