@@ -1,0 +1,3 @@
+Partial Public Class ThisProject
+    ' Macros: public methods without parameters.
+End Class

@@ -1,0 +1,3 @@
+Partial Public Class MyWorkspace
+    ' Macros: public methods without parameters.
+End Class
