@@ -1,6 +1,7 @@
 // Plain stand-in for the VSTA IDE: VSTADTEProviderClass hands out an EnvDTE.DTE, with no window, that
 // creates the host's add-in solutions from its templates, opens and closes them, edits their project
-// files and builds their C# projects through CodeDom. Members that nothing calls throw.
+// files and builds their C# projects through CodeDom and their VB projects with the Visual Basic
+// compiler. Members that nothing calls throw.
 using System;
 using System.CodeDom.Compiler;
 using System.Collections;
@@ -11,6 +12,9 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using EnvDTE;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Emit;
+using Microsoft.CodeAnalysis.VisualBasic;
 using Microsoft.CSharp;
 using Microsoft.VisualStudio.Tools.Applications.DesignTime.Interop;
 
@@ -418,11 +422,13 @@ namespace VSTADTEProvider.Interop
 
         /// <summary>
         /// Compiles the Compile items into OutputPath\AssemblyName.dll, with each host item's cookie
-        /// as the constant HostItemCookie of its class. A reference is taken by its simple name from
-        /// the program folder or the framework; one found in neither is skipped with a warning.
+        /// as the constant HostItemCookie of its class: C# through CodeDom, a .vbproj with the Visual
+        /// Basic compiler. A reference is taken by its simple name from the program folder or the
+        /// framework; one found in neither is skipped with a warning.
         /// </summary>
         internal bool Compile()
         {
+            bool bVisualBasic = Language == CodeModelLanguageConstants.vsCMLanguageVB;
             string strFolder = Path.GetDirectoryName(Ide.Local(FileName));
             XDocument project = XDocument.Load(Ide.Local(FileName));
             Func<string, string> property = name => (string)project.Descendants(Ide.Ns + name).FirstOrDefault() ?? "";
@@ -444,18 +450,55 @@ namespace VSTADTEProvider.Interop
                 }
                 parameters.ReferencedAssemblies.Add(strPath);
             }
-            List<string> sources = project.Descendants(Ide.Ns + "Compile").Select(item => File.ReadAllText(Path.Combine(strFolder, Ide.Local(item.Attribute("Include").Value)))).ToList();
+            List<string> files = project.Descendants(Ide.Ns + "Compile").Select(item => Path.Combine(strFolder, Ide.Local(item.Attribute("Include").Value))).ToList();
+            List<string> sources = files.Select(File.ReadAllText).ToList();
             foreach (IVstaProjectHostItem hostItem in new HostAdapter(FileName).ProjectHostItems)
             {
-                sources.Add("namespace " + property("RootNamespace") + " { partial class " + hostItem.ProgrammingModelHostItem.Identifier + " { internal const string HostItemCookie = \"" + hostItem.ProgrammingModelHostItem.Cookie + "\"; } }");
+                string strCookie = "\"" + hostItem.ProgrammingModelHostItem.Cookie + "\"";
+                sources.Add(bVisualBasic
+                    ? "Partial Class " + hostItem.ProgrammingModelHostItem.Identifier + "\nFriend Const HostItemCookie As String = " + strCookie + "\nEnd Class"
+                    : "namespace " + property("RootNamespace") + " { partial class " + hostItem.ProgrammingModelHostItem.Identifier + " { internal const string HostItemCookie = " + strCookie + "; } }");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(parameters.OutputAssembly));
+            if (bVisualBasic)
+            {
+                return CompileVisualBasic(parameters.OutputAssembly, parameters.ReferencedAssemblies.Cast<string>(), files, sources, property);
+            }
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, sources.ToArray());
             foreach (CompilerError error in results.Errors)
             {
                 Console.WriteLine(error.ToString());
             }
             return !results.Errors.HasErrors;
+        }
+
+        /// <summary>
+        /// Builds as vbc does: mscorlib and the Visual Basic runtime referenced, RootNamespace as the
+        /// root namespace, DEBUG and TRACE defined where DefineDebug and DefineTrace are true. The DLL
+        /// is written only when there is no error.
+        /// </summary>
+        private static bool CompileVisualBasic(string strOutput, IEnumerable<string> references, List<string> files, List<string> sources, Func<string, string> property)
+        {
+            VisualBasicParseOptions parseOptions = new VisualBasicParseOptions(preprocessorSymbols: new[] { "Debug", "Trace" }
+                .Where(name => property("Define" + name) == "true").Select(name => new KeyValuePair<string, object>(name.ToUpper(), true)));
+            VisualBasicCompilation compilation = VisualBasicCompilation.Create(
+                Path.GetFileNameWithoutExtension(strOutput),
+                sources.Select((source, index) => VisualBasicSyntaxTree.ParseText(source, parseOptions, index < files.Count ? files[index] : "")),
+                references.Concat(new[] { typeof(object).Assembly.Location, Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "Microsoft.VisualBasic.dll") }).Select(path => MetadataReference.CreateFromFile(path)),
+                new VisualBasicCompilationOptions(OutputKind.DynamicallyLinkedLibrary, rootNamespace: property("RootNamespace")));
+            using (MemoryStream assembly = new MemoryStream())
+            {
+                EmitResult result = compilation.Emit(assembly);
+                foreach (Diagnostic diagnostic in result.Diagnostics.Where(diagnostic => diagnostic.Severity >= DiagnosticSeverity.Warning))
+                {
+                    Console.WriteLine(diagnostic.ToString());
+                }
+                if (result.Success)
+                {
+                    File.WriteAllBytes(strOutput, assembly.ToArray());
+                }
+                return result.Success;
+            }
         }
 
         CodeAttribute CodeModel.AddAttribute(string Name, object Location, string Value, object Position) => throw new NotImplementedException();
