@@ -46,6 +46,29 @@ namespace VstaIntegration.Tests
         }
 
         [Fact]
+        public void VisualBasicAddinsAreCreatedBuiltAndLoadedAndReleaseTurnsTheirDefinesOff()
+        {
+            Host host = new Host(true);
+            host.Integration.SetLanguage(false, true);
+            host.Integration.SetLanguage(false, false);
+            host.Load();
+            string strFolder = Path.Combine(host.Folder, "VSTAWorkspace", "VBNet", "WorkspaceAddin");
+            Assert.True(File.Exists(Path.Combine(strFolder, "bin", "WorkspaceAddin.dll")));
+            Assert.Equal("WorkspaceAddin.MyWorkspace", WorkspaceEntry(host).GetType().FullName);
+            File.WriteAllText(Path.Combine(strFolder, "MyWorkspace.vb"), "Partial Public Class MyWorkspace\nPublic Sub Greet()\n#If DEBUG And TRACE Then\n" +
+                "Application.DebugPrint(\"debug \" & (Workspace Is Application.MyWorkspace), zenOn.tpDebugPrintStyle.tpStyleError)\n#Else\n" +
+                "Application.DebugPrint(\"release \" & (Workspace Is Application.MyWorkspace), zenOn.tpDebugPrintStyle.tpStyleError)\n#End If\nEnd Sub\nEnd Class");
+            Assert.True(host.Integration.Compile(null));
+            Assert.Contains("debug True", Host.Output(() => Assert.True(host.Integration.ExecuteMacro("Greet", null))));
+            host.Integration.SetConfig(false);
+            Assert.True(host.Integration.Compile(null));
+            XDocument project = XDocument.Load(Path.Combine(strFolder, "WorkspaceAddin.vbproj"));
+            Assert.Equal(new[] { "false", "false" }, new[] { "DefineDebug", "DefineTrace" }.Select(name => project.Descendants(Ns + name).Single().Value));
+            Assert.True(File.Exists(Path.Combine(strFolder, "bin", "Release", "WorkspaceAddin.dll")));
+            Assert.Contains("release True", Host.Output(() => Assert.True(host.Integration.ExecuteMacro("Greet", null))));
+        }
+
+        [Fact]
         public void ReleaseConfigBuildsWithoutConstantsIntoBinReleaseAndLoadsThatBuild()
         {
             Host host = new Host(true).Load();
