@@ -972,10 +972,12 @@ namespace VstaIntegration
         /// <summary>
         /// Finds and activates the add-in through the System.AddIn pipeline, then runs its three
         /// initialization stages in order. Returns null when no token matches or any step throws;
-        /// the error is reported through AddinException.
+        /// the error is reported through AddinException, and an add-in already activated is shut
+        /// down.
         /// </summary>
         private IEntryPoint LoadAddIn(string addInPath, string startUpClass, AddInProcess addInProcess)
         {
+            IEntryPoint obAddin = null;
             try
             {
                 // The thread count taken before activation is the baseline for the waits below.
@@ -987,7 +989,6 @@ namespace VstaIntegration
                 {
                     return null;
                 }
-                IEntryPoint obAddin = null;
                 if (addInProcess == null)
                 {
                     obAddin = tokens[0].Activate<IEntryPoint>(AddInSecurityLevel.FullTrust);
@@ -1037,6 +1038,10 @@ namespace VstaIntegration
             {
                 Trace.WriteLine(ex.ToString());
                 AddinException(addInPath, "Loading Addin", ex);
+                if (obAddin != null)
+                {
+                    AddInController.GetAddInController(obAddin).Shutdown();
+                }
                 return null;
             }
         }

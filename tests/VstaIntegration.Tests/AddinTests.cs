@@ -29,6 +29,13 @@ namespace VstaIntegration.Tests
 
             zenOn.Project unbuilt = host.Application.AddProject("0B0B0B0B-1111-4222-8333-944455556666", "Line2", Path.Combine(host.Folder, "Line2"), 7200);
             Assert.False(host.Integration.LoadProject(unbuilt.Guid));
+
+            Host failing = new Host(true).Load(false);
+            failing.BuildProjectAddin("partial void Startup() { System.AppDomain.CurrentDomain.SetData(\"ThisProject\", this); throw new System.InvalidOperationException(); }");
+            Assert.False(new Host(false, failing.Folder).Load().Integration.LoadProject(Host.ProjectGuid));
+            object obFailed = AppDomain.CurrentDomain.GetData("ThisProject");
+            Assert.NotNull(obFailed);
+            Assert.Throws<ArgumentException>(() => System.AddIn.Hosting.AddInController.GetAddInController(obFailed));
         }
 
         [Fact]
