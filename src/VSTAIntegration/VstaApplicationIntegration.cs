@@ -244,8 +244,15 @@ namespace VstaIntegration
                 setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
                 setup.ApplicationName = string.Concat(strAssembly, "#Wizards");
                 AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                string strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                AppDomain.Unload(domain);
+                string strWizards;
+                try
+                {
+                    strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
                 // The result is split on '|'. Extension wizards get ",<extension name>" appended,
                 // so StartWizard can route them.
                 return string.Concat(strWizards.Trim(), GetExtensionWizards()).Split(new char[] { '|' });
@@ -262,7 +269,7 @@ namespace VstaIntegration
 
         /// <summary>
         /// Creates the workspace solution when its folder is missing, then loads the workspace
-        /// add-in, in the editor only. All exceptions are swallowed.
+        /// add-in, in the editor only. An exception is reported to the host through LogEntry.
         /// </summary>
         public void Load(zenOn.IApplication obApplication, bool bLoadWSPAddin)
         {
@@ -283,8 +290,9 @@ namespace VstaIntegration
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogEntry("Exception in Load", ex);
             }
         }
 
@@ -345,8 +353,15 @@ namespace VstaIntegration
                 setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
                 setup.ApplicationName = string.Concat(strAssembly, "#", strStartUpClass);
                 AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                string strMacros = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                AppDomain.Unload(domain);
+                string strMacros;
+                try
+                {
+                    strMacros = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
                 return strMacros.Trim().Split(null);
             }
         }
@@ -528,8 +543,15 @@ namespace VstaIntegration
                     setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
                     setup.ApplicationName = string.Concat(extension.Name, "#Wizards");
                     AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                    string strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                    AppDomain.Unload(domain);
+                    string strWizards;
+                    try
+                    {
+                        strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
+                    }
+                    finally
+                    {
+                        AppDomain.Unload(domain);
+                    }
                     strWizards = strWizards.Trim();
                     strWizards = strWizards.Replace("|", string.Concat(",", extension.Name, "|"));
                     strResult += strWizards;
@@ -1222,7 +1244,7 @@ namespace VstaIntegration
         /// <summary>
         /// An empty GUID unloads every project add-in. Any other GUID unloads just that entry.
         /// OnShutdown is skipped for an add-in under debugging, because the debug session has
-        /// already stopped it. The result is always false.
+        /// already stopped it. The result is true when an add-in was unloaded.
         /// </summary>
         private bool UnloadProjectAddin(string strGuid)
         {
@@ -1257,6 +1279,7 @@ namespace VstaIntegration
                         }
                     }
                     m_ProjectInfoList.Clear();
+                    bResult = true;
                 }
                 else
                 {
@@ -1278,6 +1301,7 @@ namespace VstaIntegration
                         // ProjectAddInInfo is used through a default value and field assignment,
                         // and removal here goes through Equals on the copy found above.
                         m_ProjectInfoList.Remove(info);
+                        bResult = true;
                     }
                 }
             }
