@@ -1575,9 +1575,9 @@ namespace VstaIntegration
                     activeProperties.Item("OutputPath").Value = strOutputPath;
                     LogEntry("Build Configuration 'OutputPath' set from:" + strCurrent.ToString() + " to:" + strOutputPath, null);
                 }
-                // This language GUID selects the VB properties DefineDebug and DefineTrace. Other
-                // languages get the DefineConstants string instead.
-                if (m_MacroProject.CodeModel.Language == "{B5E9BD33-6D3E-4B5D-925E-8A43B79820B4}")
+                // VB projects take the properties DefineDebug and DefineTrace. Other languages get
+                // the DefineConstants string instead.
+                if (m_MacroProject.CodeModel.Language == EnvDTE.CodeModelLanguageConstants.vsCMLanguageVB)
                 {
                     bool bCurrent = (bool)activeProperties.Item("DefineDebug").Value;
                     if (bCurrent != m_bIsConfDebug)
