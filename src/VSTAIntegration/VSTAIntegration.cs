@@ -61,9 +61,8 @@ namespace VstaIntegration
                   // items are read afresh each time.
                   for (int i = 0 ; i<  m_obApplication.Projects().CountHidden; i ++ )
                       {
-                      // The cookie is matched against the string form of each hidden project's
-                      // Guid.
-                      if (( m_obApplication.Projects().ItemHidden(i) ).Guid.ToString() == primaryCookie)
+                      // The cookie is matched against each hidden project's Guid.
+                      if (m_obApplication.Projects().ItemHidden(i).Guid == primaryCookie)
                           {
                           return m_obApplication.Projects().ItemHidden(i);
                           }

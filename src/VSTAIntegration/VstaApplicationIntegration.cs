@@ -724,7 +724,7 @@ namespace VstaIntegration
                     m_obApplication.DebugPrint(strAddin, zenOn.tpDebugPrintStyle.tpStyleError);
                 }
                 m_obApplication.DebugPrint(strAction, zenOn.tpDebugPrintStyle.tpStyleError);
-                m_obApplication.DebugPrint(ex.Message.ToString(), zenOn.tpDebugPrintStyle.tpStyleError);
+                m_obApplication.DebugPrint(ex.Message, zenOn.tpDebugPrintStyle.tpStyleError);
             }
             LogEntry("Addin-exception:", ex);
         }
@@ -1206,8 +1206,8 @@ namespace VstaIntegration
             }
             // Example: "<folder>\ProjectAddin\bin\ProjectAddin.dll". The old DLL and PDB are
             // deleted first, so a stale file is not kept if the build produced none.
-            string strDll = string.Concat(new string[] { strFolder, strAddinName, "\\bin", strAddinName, ".dll" });
-            string strPdb = string.Concat(new string[] { strFolder, strAddinName, "\\bin", strAddinName, ".pdb" });
+            string strDll = string.Concat(strFolder, strAddinName, "\\bin", strAddinName, ".dll");
+            string strPdb = string.Concat(strFolder, strAddinName, "\\bin", strAddinName, ".pdb");
             if (File.Exists(strDll))
             {
                 DeleteAssembly(strDll);
@@ -1417,7 +1417,7 @@ namespace VstaIntegration
                     string strGuid = GetProjectGuidSafe(zenOnProject);
                     if (hostItem.ProgrammingModelHostItem.Cookie != strGuid)
                     {
-                        LogEntry(string.Concat(new string[] { "The Cookie for Project:", zenOnProject.Name.ToString(), " has been modified from (", hostItem.ProgrammingModelHostItem.Cookie, ") to (", strGuid, ")." }), null);
+                        LogEntry(string.Concat("The Cookie for Project:", zenOnProject.Name, " has been modified from (", hostItem.ProgrammingModelHostItem.Cookie, ") to (", strGuid, ")."), null);
                         hostItem.ProgrammingModelHostItem.Cookie = strGuid;
                     }
                 }
@@ -1573,7 +1573,7 @@ namespace VstaIntegration
                 if (strCurrent != strOutputPath)
                 {
                     activeProperties.Item("OutputPath").Value = strOutputPath;
-                    LogEntry("Build Configuration 'OutputPath' set from:" + strCurrent.ToString() + " to:" + strOutputPath, null);
+                    LogEntry("Build Configuration 'OutputPath' set from:" + strCurrent + " to:" + strOutputPath, null);
                 }
                 // VB projects take the properties DefineDebug and DefineTrace. Other languages get
                 // the DefineConstants string instead.
@@ -1599,7 +1599,7 @@ namespace VstaIntegration
                     if (strCurrent != strConstants)
                     {
                         activeProperties.Item("DefineConstants").Value = strConstants;
-                        LogEntry("Build Configuration 'DefineConstants' set from:" + strCurrent.ToString() + " to:" + strConstants, null);
+                        LogEntry("Build Configuration 'DefineConstants' set from:" + strCurrent + " to:" + strConstants, null);
                     }
                 }
             }
