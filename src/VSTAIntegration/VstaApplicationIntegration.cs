@@ -83,10 +83,10 @@ namespace VstaIntegration
             }
             if (bSync)
             {
-                m_ThreadSwitch.InvokeEventOnUIThread(new VSTAMessageDelegate(OnVSTAMessage.Invoke), new object[] { strMessage, nType });
+                m_ThreadSwitch.InvokeEventOnUIThread(OnVSTAMessage, new object[] { strMessage, nType });
                 return;
             }
-            m_ThreadSwitch.BeginInvokeEventOnUIThread(new VSTAMessageDelegate(OnVSTAMessage.Invoke), new object[] { strMessage, nType });
+            m_ThreadSwitch.BeginInvokeEventOnUIThread(OnVSTAMessage, new object[] { strMessage, nType });
         }
 
         private string GetTargetSite(Exception exc)
@@ -1535,11 +1535,9 @@ namespace VstaIntegration
         {
             if (m_dte.Solution != null)
             {
-                EnvDTE.SolutionBuild solutionBuild = null;
-                EnvDTE.SolutionConfigurations configurations = null;
+                EnvDTE.SolutionBuild solutionBuild = m_dte.Solution.SolutionBuild;
+                EnvDTE.SolutionConfigurations configurations = solutionBuild.SolutionConfigurations;
                 EnvDTE.SolutionConfiguration configuration = null;
-                solutionBuild = m_dte.Solution.SolutionBuild;
-                configurations = solutionBuild.SolutionConfigurations;
                 string strConfigName = "Release";
                 string strOutputPath = m_bIsConfDebug ? "bin\\Debug\\" : "bin\\Release\\";
                 foreach (EnvDTE.SolutionConfiguration current in configurations)
