@@ -240,19 +240,7 @@ namespace VstaIntegration
         {
             using (new COMUSED(this))
             {
-                AppDomainSetup setup = new AppDomainSetup();
-                setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
-                setup.ApplicationName = string.Concat(strAssembly, "#Wizards");
-                AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                string strWizards;
-                try
-                {
-                    strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                }
+                string strWizards = RunReflectionHelper(string.Concat(strAssembly, "#Wizards"));
                 // The result is split on '|'. Extension wizards get ",<extension name>" appended,
                 // so StartWizard can route them.
                 return string.Concat(strWizards.Trim(), GetExtensionWizards()).Split(new char[] { '|' });
@@ -349,19 +337,7 @@ namespace VstaIntegration
             using (new COMUSED(this))
             {
                 string strStartUpClass = Path.GetFileNameWithoutExtension(strAssembly) == "WorkspaceAddin" ? m_strWorkspaceStartUpClass : m_strProjectStartUpClass;
-                AppDomainSetup setup = new AppDomainSetup();
-                setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
-                setup.ApplicationName = string.Concat(strAssembly, "#", strStartUpClass);
-                AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                string strMacros;
-                try
-                {
-                    strMacros = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                }
+                string strMacros = RunReflectionHelper(string.Concat(strAssembly, "#", strStartUpClass));
                 return strMacros.Trim().Split(null);
             }
         }
@@ -539,25 +515,32 @@ namespace VstaIntegration
             {
                 foreach (ExtensionDll extension in m_ExtensionsList)
                 {
-                    AppDomainSetup setup = new AppDomainSetup();
-                    setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
-                    setup.ApplicationName = string.Concat(extension.Name, "#Wizards");
-                    AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
-                    string strWizards;
-                    try
-                    {
-                        strWizards = domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
-                    }
-                    finally
-                    {
-                        AppDomain.Unload(domain);
-                    }
-                    strWizards = strWizards.Trim();
+                    string strWizards = RunReflectionHelper(string.Concat(extension.Name, "#Wizards")).Trim();
                     strWizards = strWizards.Replace("|", string.Concat(",", extension.Name, "|"));
                     strResult += strWizards;
                 }
             }
             return strResult;
+        }
+
+        /// <summary>
+        /// Creates the reflection helper in a throw-away AppDomain named "assembly#what" and returns
+        /// its answer; the domain is unloaded even when the helper throws.
+        /// </summary>
+        private string RunReflectionHelper(string strApplicationName)
+        {
+            AppDomainSetup setup = new AppDomainSetup();
+            setup.ApplicationBase = m_obApplication.get_zenOnPath(zenOn.tpZenPathType.tpProgramPath);
+            setup.ApplicationName = strApplicationName;
+            AppDomain domain = AppDomain.CreateDomain("ReflectionDomain", null, setup);
+            try
+            {
+                return domain.CreateInstanceAndUnwrap("VSTAReflectionHelper", "VSTAReflectionHelper.ReflectionHelper").ToString();
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         private void UnloadExtensions()
